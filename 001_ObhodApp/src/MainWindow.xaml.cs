@@ -226,7 +226,10 @@ public partial class MainWindow : Window
             DwmSetWindowAttribute(handle, oldDarkTitleBar, ref enabled, sizeof(int));
     }
 
-    public Task CancelAndWaitAsync() => Task.CompletedTask;
+    /// <summary>
+    /// Returns once the action holding runtime.Operation has finished.
+    /// </summary>
+    public async Task CancelAndWaitAsync() { await runtime.Operation.WaitAsync(); runtime.Operation.Release(); }
 
     [System.Runtime.InteropServices.DllImport("dwmapi.dll")]
     static extern int DwmSetWindowAttribute(IntPtr handle, int attribute, ref int value, int size);
