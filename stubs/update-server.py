@@ -5,8 +5,9 @@ It serves over HTTPS /updates/engine.json, /updates/app.json, the engine zip pac
 --package with --version, and every file in --files (setup.exe, hosts, ipset-service.txt) under
 /updates/. Sizes and SHA-256 values in the JSON are computed from the served bytes. It is also an
 HTTP proxy: CONNECT to the update host is tunnelled to its own TLS endpoint, other hosts are
-refused. Its certificate is made at start. The first output line gives the proxy address and the
-certificate file, for HTTPS_PROXY and SSL_CERT_FILE.
+refused. Its certificate is made at start and written to --cert, or to a temporary folder. The
+first output line gives the proxy address and the certificate file, for HTTPS_PROXY and
+SSL_CERT_FILE.
 """
 import argparse, hashlib, http.server, io, json, os, select, socket, ssl, subprocess, sys, tempfile, threading, zipfile
 
@@ -17,6 +18,7 @@ parser.add_argument("--version", required=True)
 parser.add_argument("--app-version", default="1.0.0")
 parser.add_argument("--files", default=os.path.join(os.path.dirname(os.path.abspath(__file__)), "update-files"))
 parser.add_argument("--port", type=int, default=0)
+parser.add_argument("--cert")
 args = parser.parse_args()
 
 zipped = io.BytesIO()
@@ -45,7 +47,7 @@ class Files(http.server.BaseHTTPRequestHandler):
     def log_message(self, *_): pass
 
 folder = tempfile.mkdtemp()
-cert, key = os.path.join(folder, "cert.pem"), os.path.join(folder, "key.pem")
+cert, key = args.cert or os.path.join(folder, "cert.pem"), os.path.join(folder, "key.pem")
 subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "2", "-keyout", key, "-out", cert,
                 "-subj", "/CN=" + HOST, "-addext", "subjectAltName=DNS:" + HOST], check=True, capture_output=True)
 tls = http.server.ThreadingHTTPServer(("127.0.0.1", 0), Files)

@@ -1,7 +1,7 @@
 # Stand-in for the engine package's method test script. It keeps, word for word, the lines that the
 # app patches. For every numbered .bat in the package folder it starts the engine, prints one
 # result line per target in utils/targets.txt while the engine runs, and stops it again. It exits 1
-# when a method's engine fails to start.
+# when a method's engine fails to start or exits at once.
 $targetDir = Split-Path -Parent $PSScriptRoot
 function Read-TestType { Read-Host "Test type (standard, dpi)" }
 function Read-ModeSelection { Read-Host "Methods (all, select)" }
@@ -22,8 +22,8 @@ foreach ($file in Get-ChildItem -Path $targetDir -Filter "*.bat" | Sort-Object N
     Write-Output "[INFO] $($file.Name): $testType test, mode $mode"
     $proc = Start-Process -FilePath "cmd.exe" -ArgumentList "/c `"$($file.FullName)`"" -WorkingDirectory $targetDir -PassThru -WindowStyle Minimized
     Start-Sleep -Milliseconds 500
-    if ($proc.HasExited) {
-        Write-Output "[ERROR] $($file.Name): engine exited with code $($proc.ExitCode)"
+    if (-not $proc -or $proc.HasExited) {
+        Write-Output "[ERROR] $($file.Name): engine $(if ($proc) { "exited with code $($proc.ExitCode)" } else { 'did not start' })"
         $failed++
         continue
     }
