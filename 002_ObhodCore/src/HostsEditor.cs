@@ -27,6 +27,6 @@ public static class HostsEditor
         // Each line needs an IP address followed by at least one valid host name; an empty list is
         // rejected too.
         if (lines.Length == 0 || lines.Any(l => { var p = l.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries); return p.Length < 2 || !IPAddress.TryParse(p[0], out _) || p.Skip(1).Any(x => Uri.CheckHostName(x) == UriHostNameType.Unknown); })) throw new InvalidDataException("Получен некорректный список hosts.");
-        return Remove(existing).TrimEnd() + "\r\n\r\n# BEGIN OBHOD DISCORD\r\n" + string.Join("\r\n", lines) + "\r\n# END OBHOD DISCORD\r\n";
+        return Remove(existing).TrimEnd() + "\r\n\r\n" + Begin + "\r\n" + string.Join("\r\n", lines) + "\r\n" + End + "\r\n";
     }
 }
